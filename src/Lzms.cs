@@ -72,7 +72,7 @@ public static class Lzms
         bw.Write(files.Length);
         foreach (var f in files)
         {
-            var rel = Encoding.UTF8.GetBytes(f.Substring(root.Length).TrimStart('\\'));
+            var rel = Encoding.UTF8.GetBytes(f.Substring(root.Length).TrimStart('\\', Path.DirectorySeparatorChar));
             bw.Write((ushort)rel.Length); bw.Write(rel);
             var d = File.ReadAllBytes(f);
             bw.Write(d.Length); bw.Write(d);

@@ -255,7 +255,7 @@ internal class SetupForm : Form
     /// Standard reflected CRC-32, for example "123456789" gives 0xCBF43926. It must match how ocrc
     /// was computed for the payload.
     /// </summary>
-    static uint Crc(byte[] d)
+    internal static uint Crc(byte[] d)
     {
         uint c = 0xFFFFFFFF;
         foreach (byte b in d) { c ^= b; for (int i = 0; i < 8; i++) c = (c & 1) != 0 ? (c >> 1) ^ 0xEDB88320 : c >> 1; }
@@ -339,7 +339,7 @@ internal class SetupForm : Form
         foreach (var f in Directory.GetFiles(backup, "*", SearchOption.AllDirectories))
         {
             // A path under the backup folder mirrors the same path under eng.
-            string rel = f.Substring(backup.Length).TrimStart('\\');
+            string rel = f.Substring(backup.Length).TrimStart('\\', Path.DirectorySeparatorChar);
             if (rel.EndsWith(".__new"))
             {
                 // a file that did not exist before the translation is removed, not 'restored'
