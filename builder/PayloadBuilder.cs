@@ -13,7 +13,6 @@ internal static class PayloadBuilder
     {
         string game = args[0], translation = args[1];
         var files = Directory.GetFiles(translation, "*", SearchOption.AllDirectories);
-        Array.Sort(files, StringComparer.Ordinal);
         var ms = new MemoryStream(); var bw = new BinaryWriter(ms);
         bw.Write(files.Length);
         foreach (var f in files)
