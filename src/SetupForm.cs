@@ -136,7 +136,7 @@ internal class SetupForm : Form
         log.ScrollToCaret();
     }
 
-    // A) The polite part: read Steam's own registry and libraryfolders.vdf
+    // The polite part: read Steam's own registry and libraryfolders.vdf
     // instead of only guessing at a few hard-coded folders.
     void AutoFind()
     {
@@ -176,7 +176,7 @@ internal class SetupForm : Form
             catch { }
         }
 
-        // B) The brute part: a short list of common spots across every drive,
+        // The brute part: a short list of common spots across every drive,
         // for the people who never bothered with Steam or moved it somewhere.
         foreach (var d in DriveInfo.GetDrives())
         {
