@@ -273,7 +273,7 @@ internal class SetupForm : Form
         var r = new BinaryReader(new MemoryStream(Lzms.Unpack(packed)));
         int n = r.ReadInt32();
         int done = 0, skipped = 0;
-        UI(() => Log("جارٍ تثبيت التعريب...", default));
+        UI(() => Log("جارٍ تثبيت التعريب..."));
 
         for (int k = 0; k < n; k++)
         {
