@@ -91,9 +91,7 @@ public static class Lzms
         for (int i = 0; i < n; i++)
         {
             string rel = Encoding.UTF8.GetString(br.ReadBytes(br.ReadUInt16()));
-            int len = br.ReadInt32();
-            var bytes = br.ReadBytes(len);
-            list.Add(new KeyValuePair<string, byte[]>(rel, bytes));
+            list.Add(new KeyValuePair<string, byte[]>(rel, br.ReadBytes(br.ReadInt32())));
         }
         return list;
     }
