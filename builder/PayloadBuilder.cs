@@ -16,7 +16,7 @@ internal static class PayloadBuilder
         bw.Write(files.Length);
         foreach (var f in files)
         {
-            string rel = f.Substring(translation.Length).TrimStart('\\', '/').Replace('\\', '/');
+            string rel = f.Substring(translation.Length).TrimStart('\\', '/');
             string orig = Path.Combine(game, rel);
             byte[] o = File.Exists(orig) ? File.ReadAllBytes(orig) : new byte[0], t = File.ReadAllBytes(f);
             var name = Encoding.UTF8.GetBytes(rel);
